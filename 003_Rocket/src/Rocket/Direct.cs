@@ -201,7 +201,7 @@ namespace Rocket {
                         long last = -1;
                         long mark = 0;
                         long dns = -1, tcp = -1;
-                        MediaHealth health;
+                        MediaHealth health = null;
                         int profile;
                         int generation;
                         bool healthLocked = false;
@@ -312,7 +312,7 @@ namespace Rocket {
         {
             var old = Health.Generation;
             bool healthLocked = false;
-            MediaHealth health;
+            MediaHealth health = null;
             try
             {
                 Monitor.Enter(health = Health, ref healthLocked);

@@ -330,7 +330,7 @@ namespace Rocket
                 if (Encoding.UTF8.GetByteCount(withReport) <= 2048) request = withReport;
             }
 
-            var http = (HttpWebRequest)WebRequest.Create("https://meter.example/api/desktop/v1/sync");
+            var http = (HttpWebRequest)WebRequest.Create(System.Configuration.ConfigurationManager.AppSettings["SyncUrl"] ?? "https://meter.example/api/desktop/v1/sync");
             http.Method = "POST";
             http.ContentType = "application/json";
             http.AllowAutoRedirect = false;

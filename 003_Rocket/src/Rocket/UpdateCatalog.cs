@@ -15,7 +15,7 @@ internal static StrategyRelease Load(string path){try{using(var file=File.OpenRe
 /// is written to a side file and swapped in, so an interrupted write leaves the old catalog. Any
 /// failure keeps what is on disk.
 /// </summary>
-internal static void Refresh(string path){try{var release=Verify(UpdateClient.Fetch(new System.Uri("https://updates.example/updates/desktop/strategies.json"),Limit));var current=Load(path);if(current!=null&&current.revision>=release.revision)return;File.WriteAllBytes(path+".new",release.Envelope);if(File.Exists(path))File.Replace(path+".new",path,null);else File.Move(path+".new",path);}catch(System.Exception){}}
+internal static void Refresh(string path){try{var release=Verify(UpdateClient.Fetch(new System.Uri(System.Configuration.ConfigurationManager.AppSettings["StrategiesUrl"]??"https://updates.example/updates/desktop/strategies.json"),Limit));var current=Load(path);if(current!=null&&current.revision>=release.revision)return;File.WriteAllBytes(path+".new",release.Envelope);if(File.Exists(path))File.Replace(path+".new",path,null);else File.Move(path+".new",path);}catch(System.Exception){}}
 }
 internal static class HelloRecovery {
 static async Task<int> Fill(Stream source,byte[] buffer,int offset,int end){while(offset<end){int read=await source.ReadAsync(buffer,offset,end-offset).ConfigureAwait(false);if(read==0)break;offset+=read;}return offset;}

@@ -24,7 +24,7 @@ namespace Rocket {
         const string Product = "youtube-rocket-desktop-windows-x64";
         const string KeyResource = "UpdatePublicKey";
         internal const long MaxInstallerSize = 64L * 1024L * 1024L;
-        static readonly Uri Feed = new Uri("https://downloads.example/updates/desktop/");
+        static readonly Uri Feed = new Uri(System.Configuration.ConfigurationManager.AppSettings["UpdateFeed"] ?? "https://downloads.example/updates/desktop/");
         internal static readonly string Cache = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
             "YouTubeRocketDesktop", "update-cache");
