@@ -114,7 +114,7 @@ namespace Rocket
         /// <summary>
         /// The envelope that UpdateClient.VerifyPayload checks: RSA PKCS#1 v1.5 over SHA-256.
         /// </summary>
-        static byte[] Sign(byte[] payload)
+        internal static byte[] Sign(byte[] payload)
         {
             using (RSACryptoServiceProvider rsa = new RSACryptoServiceProvider())
             using (StreamReader key = new StreamReader(typeof(StandIn).Assembly.GetManifestResourceStream("UpdatePrivateKey")))

@@ -1,8 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.Configuration;
 using System.IO;
 using System.Net;
 using System.Text;
+using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 
 namespace Rocket
@@ -22,6 +24,26 @@ namespace Rocket
         internal static Meter Meter(string home) { return server == null ? null : new Meter(home, b => b, b => b); }
 
         internal static Ledger Ledger(string home) { return new JavaScriptSerializer().Deserialize<Ledger>(File.ReadAllText(Path.Combine(home, "meter.dat"))); }
+
+        /// <summary>
+        /// A reply as the service sends it: a free one carries a ticket. Pairs of name and value
+        /// replace or add fields.
+        /// </summary>
+        internal static Dictionary<string, object> Reply(string status, params object[] pairs)
+        {
+            long now = Rocket.Meter.Now;
+            var reply = new Dictionary<string, object> { { "period", 1L }, { "free", 0L }, { "premium", 0L }, { "until", now + 86400 }, { "now", now }, { "status", status }, { "expires", 0L } };
+            if (status == "free") { reply["free_ticket"] = new string('a', 64); reply["ticket_until"] = now + 600; }
+            for (int i = 0; i < pairs.Length; i += 2) reply[(string)pairs[i]] = pairs[i + 1];
+            return reply;
+        }
+
+        /// <summary>
+        /// Runs async code away from the test thread, whose Windows Forms context has no message loop.
+        /// </summary>
+        internal static T Run<T>(Func<Task<T>> job) { return Task.Run(job).GetAwaiter().GetResult(); }
+
+        internal static void Run(Func<Task> job) { Task.Run(job).GetAwaiter().GetResult(); }
 
         internal static void MakePaid(string login)
         {
