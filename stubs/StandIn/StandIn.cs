@@ -92,7 +92,7 @@ namespace Rocket
                 {
                     byte[] file = File.ReadAllBytes(installer);
                     string sha256;
-                    using (SHA256 hash = SHA256.Create()) sha256 = BitConverter.ToString(hash.ComputeHash(file)).Replace("-", "").ToLowerInvariant();
+                    using (SHA256 hash = SHA256.Create()) sha256 = Hex(hash.ComputeHash(file));
                     reply = Sign(Encoding.UTF8.GetBytes(json.Serialize(new { product = "youtube-rocket-desktop-windows-x64", version = version, file = InstallerName, bytes = file.Length, sha256 = sha256 })));
                 }
                 else if (installer != null && path == "/updates/desktop/" + InstallerName) reply = File.ReadAllBytes(installer);

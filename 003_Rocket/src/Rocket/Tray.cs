@@ -270,13 +270,22 @@ namespace Rocket
             if (connected && work.IsCompleted) Queue(() => { Watch(); return 0; });
             string text = Interlocked.Exchange(ref balloon, null);
             if (text != null) icon.ShowBalloonTip(5000, Product, text, ToolTipIcon.Info);
-            Refresh();
+            ShowState();
         }
 
-        void Refresh()
+        void ShowState()
         {
             State.Text = Status();
             Toggle.Text = wanted ? "Отключить" : "Подключить";
+        }
+
+        /// <summary>
+        /// The rest of the menu changes only through its own items or a sync, so it is read when
+        /// the menu opens.
+        /// </summary>
+        void Refresh()
+        {
+            ShowState();
             Account.Text = string.IsNullOrEmpty(meter.Login) ? "Войти…" : "Выйти (" + meter.Login + ")";
             Devices.Visible = meter.Paid;
             Diagnostics.Checked = meter.Diagnostics;
