@@ -133,7 +133,7 @@ namespace Rocket
                 view.Write(12, envelope.Length);
                 view.WriteArray(16, envelope, 0, envelope.Length);
                 using (Process self = Process.GetCurrentProcess())
-                    engine = Process.Start(new ProcessStartInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "RocketEngine.exe"), self.Id + " " + session) { UseShellExecute = false, CreateNoWindow = true });
+                    engine = Process.Start(new ProcessStartInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "RocketEngine.exe"), self.Id + " " + session) { UseShellExecute = true, Verb = "runas" });
                 meter.AttachEngineStop(stop);
                 stage = 6;
                 direct = new Direct(meter);
