@@ -17,7 +17,7 @@ namespace Rocket
     {
         const long Limit = 10000000000;
         const long WarningThreshold = 8000000000;
-        const string RegistrationPath = @"Software\YouTube Rocket\Desktop";
+        internal const string RegistrationPath = @"Software\YouTube Rocket\Desktop";
         static readonly string AppVersion = typeof(Meter).Assembly.GetName().Version.ToString(3);
         private readonly object gate = new object();
         private readonly string file;

@@ -19,7 +19,6 @@ namespace Rocket
     internal sealed class Tray : IDisposable
     {
         const string Product = "YouTube Rocket Desktop";
-        const string SettingsPath = @"Software\YouTube Rocket\Desktop";
         static readonly Version AppVersion = typeof(Tray).Assembly.GetName().Version;
         readonly string home;
         readonly Meter meter;
@@ -138,7 +137,7 @@ namespace Rocket
                 stage = 6;
                 direct = new Direct(meter);
                 direct.Diagnostic = line => ConnectionHistory.Log(home, line);
-                using (RegistryKey key = Registry.CurrentUser.OpenSubKey(SettingsPath))
+                using (RegistryKey key = Registry.CurrentUser.OpenSubKey(Meter.RegistrationPath))
                     direct.SelectProfile(ProfilePorts.FromSaved(key == null ? null : key.GetValue("Profile") as string));
                 stage = 7;
                 string network = ConnectionHistory.NetworkFile(home);
@@ -242,7 +241,7 @@ namespace Rocket
                 int next = ProfilePorts.Next(direct.Profile);
                 direct.SelectProfile(next, true);
                 ConnectionHistory.Log(home, "fallback failures=" + count + " profile=" + (next + 1));
-                using (RegistryKey key = Registry.CurrentUser.CreateSubKey(SettingsPath)) key.SetValue("Profile", (next + 1).ToString());
+                using (RegistryKey key = Registry.CurrentUser.CreateSubKey(Meter.RegistrationPath)) key.SetValue("Profile", (next + 1).ToString());
             }
         }
 
