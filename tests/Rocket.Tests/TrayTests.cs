@@ -1,6 +1,7 @@
 using Microsoft.Win32;
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -23,6 +24,35 @@ namespace Rocket
                 Assert.Equal(new DllNotFoundException().HResult, ledger.pendingReport.error);
                 Assert.StartsWith("Отключено · 0,00 из 10 ГБ", tray.Status().Replace('.', ','));
                 Assert.False(File.Exists(Path.Combine(home, "strategies.json")));
+            }
+        }
+
+        [Fact]
+        public void ConnectLooksPastAVpnAdapterWithoutIPv6()
+        {
+            // A veth pair whose VPN-like end is up with IPv6 disabled and no IPv4 address (needs root).
+            Ip("link add amneziatest type veth peer name rockettest");
+            try
+            {
+                File.WriteAllText("/proc/sys/net/ipv6/conf/amneziatest/disable_ipv6", "1");
+                Ip("link set rockettest up");
+                Ip("link set amneziatest up");
+                string home = Service.Home();
+                using (Tray tray = new Tray(home, Service.Meter(home)))
+                {
+                    tray.Connect().Wait();
+                    Assert.Equal(3, Service.Ledger(home).pendingReport.stage);
+                }
+            }
+            finally { Ip("link delete amneziatest"); }
+        }
+
+        static void Ip(string arguments)
+        {
+            using (Process ip = Process.Start(new ProcessStartInfo("ip", arguments) { UseShellExecute = false }))
+            {
+                ip.WaitForExit();
+                Assert.Equal(0, ip.ExitCode);
             }
         }
 

@@ -20,7 +20,7 @@ namespace Rocket
         [DllImport("iphlpapi.dll", ExactSpelling = true)] static extern uint GetBestInterfaceEx([In] byte[] destination, out uint index);
         internal static async Task<string> FindVpnConflict() {
             Dictionary<uint, string> vpnByIndex = new Dictionary<uint, string>(), vpnByIpv6Index = new Dictionary<uint, string>();
-            try { foreach (var a in NetworkInterface.GetAllNetworkInterfaces().Where(i => i.OperationalStatus == OperationalStatus.Up)) { var n = VpnName(a.Name + " " + a.Description, a.NetworkInterfaceType); if (n == null) continue; var p = a.GetIPProperties(); var v4 = p.GetIPv4Properties(); var v6 = p.GetIPv6Properties(); if (v4 != null) vpnByIndex[(uint)v4.Index] = n; if (v6 != null) vpnByIpv6Index[(uint)v6.Index] = n; } }
+            try { foreach (var a in NetworkInterface.GetAllNetworkInterfaces().Where(i => i.OperationalStatus == OperationalStatus.Up)) { var n = VpnName(a.Name + " " + a.Description, a.NetworkInterfaceType); if (n == null) continue; var p = a.GetIPProperties(); var v4 = a.Supports(NetworkInterfaceComponent.IPv4) ? p.GetIPv4Properties() : null; var v6 = a.Supports(NetworkInterfaceComponent.IPv6) ? p.GetIPv6Properties() : null; if (v4 != null) vpnByIndex[(uint)v4.Index] = n; if (v6 != null) vpnByIpv6Index[(uint)v6.Index] = n; } }
             catch (NetworkInformationException) { return null; }
             // With no VPN-like adapter up, no DNS lookup is done.
             if (vpnByIndex.Count == 0 && vpnByIpv6Index.Count == 0) return null;
