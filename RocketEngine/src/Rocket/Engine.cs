@@ -3,21 +3,19 @@ using System.Diagnostics;
 using System.IO;
 using System.IO.MemoryMappedFiles;
 using System.Runtime.InteropServices;
-using System.Security.Cryptography;
 using System.Threading;
-using System.Web.Script.Serialization;
 namespace Rocket {
     public static class Engine {
         /// <summary>
         /// Field order and widths mirror the native basic and extended job-limit structures, so
         /// Marshal.SizeOf gives the size SetInformationJobObject expects.
         /// </summary>
-        [StructLayout(LayoutKind.Sequential)] private struct Basic { public long user; public long job; public uint flags; public UIntPtr min; public UIntPtr max; public uint count; public UIntPtr affinity; public uint priority; public uint scheduling; }
-        [StructLayout(LayoutKind.Sequential)] private struct Limits { public Basic basic; public ulong a,b,c,d,e,f; public UIntPtr pm; public UIntPtr jm; public UIntPtr pp; public UIntPtr pj; }
-        [DllImport("kernel32", SetLastError=true)] static extern IntPtr CreateJobObject(IntPtr a, string n);
-        [DllImport("kernel32", SetLastError=true)] static extern bool SetInformationJobObject(IntPtr j,int cls,IntPtr ptr,uint size);
-        [DllImport("kernel32", SetLastError=true)] static extern bool AssignProcessToJobObject(IntPtr j,IntPtr p);
-        [DllImport("kernel32")] static extern bool CloseHandle(IntPtr h);
+        [StructLayout(LayoutKind.Sequential)] private struct BasicLimits { public long processTime; public long jobTime; public uint flags; public UIntPtr minWorkingSet; public UIntPtr maxWorkingSet; public uint processCount; public UIntPtr affinity; public uint priority; public uint scheduling; }
+        [StructLayout(LayoutKind.Sequential)] private struct ExtendedLimits { public BasicLimits basic; public ulong readOperations,writeOperations,otherOperations,readBytes,writeBytes,otherBytes; public UIntPtr processMemory; public UIntPtr jobMemory; public UIntPtr peakProcessMemory; public UIntPtr peakJobMemory; }
+        [DllImport("kernel32", SetLastError=true)] static extern IntPtr CreateJobObject(IntPtr attributes, string name);
+        [DllImport("kernel32", SetLastError=true)] static extern bool SetInformationJobObject(IntPtr job,int infoClass,IntPtr info,uint length);
+        [DllImport("kernel32", SetLastError=true)] static extern bool AssignProcessToJobObject(IntPtr job,IntPtr process);
+        [DllImport("kernel32")] static extern bool CloseHandle(IntPtr handle);
         /// <summary>
         /// Creates an unnamed job that kills every assigned helper when its last handle closes, so
         /// no helper outlives this worker even if the worker crashes.
@@ -26,10 +24,10 @@ namespace Rocket {
             IntPtr h=CreateJobObject(IntPtr.Zero,null); if(h==IntPtr.Zero) throw new IOException("job");
             // 0x2000 is the kill-on-job-close limit flag; class 9 below is the extended limit
             // information class that carries it.
-            var x=new Limits(); x.basic.flags=0x2000; int size=Marshal.SizeOf(x); var p=Marshal.AllocHGlobal(size);
+            var limits=new ExtendedLimits(); limits.basic.flags=0x2000; int size=Marshal.SizeOf(limits); var p=Marshal.AllocHGlobal(size);
             // The handle is closed before the throw because the caller never receives it on
             // failure.
-            try { Marshal.StructureToPtr(x,p,false); if(!SetInformationJobObject(h,9,p,(uint)size)){CloseHandle(h);throw new IOException("job limit");} } finally { Marshal.FreeHGlobal(p); }
+            try { Marshal.StructureToPtr(limits,p,false); if(!SetInformationJobObject(h,9,p,(uint)size)){CloseHandle(h);throw new IOException("job limit");} } finally { Marshal.FreeHGlobal(p); }
             return h;
         }
         /// <summary>
@@ -56,11 +54,11 @@ namespace Rocket {
             if(args.Length!=2) return 2;
             int parent; Guid session;
             if(!int.TryParse(args[0],out parent) || !Guid.TryParseExact(args[1],"N",out session)) return 2;
-            string exe=AppDomain.CurrentDomain.BaseDirectory;
+            string dir=AppDomain.CurrentDomain.BaseDirectory;
             try { using(var p=Process.GetProcessById(parent)) using(var stop=EventWaitHandle.OpenExisting(@"Local\YTRstop"+session.ToString("N"))) using(var map=MemoryMappedFile.OpenExisting(@"Local\YTRcal"+session.ToString("N"))) using(var v=map.CreateViewAccessor()) {
                 // Runs only when the parent process is Rocket.exe from this same folder.
-                if(!string.Equals(Path.GetFullPath(p.MainModule.FileName), Path.Combine(exe,"Rocket.exe"), StringComparison.OrdinalIgnoreCase)) return 2;
-                if(!WorkerIntegrity.Valid(exe)) return 7;
+                if(!string.Equals(Path.GetFullPath(p.MainModule.FileName), Path.Combine(dir,"Rocket.exe"), StringComparison.OrdinalIgnoreCase)) return 2;
+                if(!WorkerIntegrity.Valid(dir)) return 7;
                 // Shared memory layout: 0 request code, 4 acknowledged code, 8 alive mask, 12
                 // catalog length, 16 signed catalog bytes. A length of 0 means the built-in
                 // strategies are used.
@@ -68,7 +66,7 @@ namespace Rocket {
                 if(catalogLength>0) { var bytes=new byte[catalogLength]; if(v.ReadArray(16,bytes,0,catalogLength)!=catalogLength) return 2; catalog=StrategyRelease.Verify(bytes); }
                 // childLife limits the whole test phase to 35 seconds, whether or not requests
                 // arrive.
-                IntPtr job=Job(); var workers=new Process[3]; var current=new int[] {-1,-1,-1}; int acknowledged=0, falseAcknowledgements=0; Stopwatch childLife=Stopwatch.StartNew();
+                IntPtr job=Job(); var workers=new Process[ProfilePorts.Profiles]; var current=new int[] {-1,-1,-1}; int acknowledged=0, requests=0; Stopwatch childLife=Stopwatch.StartNew();
                 try {
                     while(!stop.WaitOne(40) && !p.HasExited) {
                         // Codes of 1000 or more ask for run mode; the remainder after subtracting
@@ -76,18 +74,18 @@ namespace Rocket {
                         int value=v.ReadInt32(0); bool run=value>=1000;
                         if(value==0 || value==acknowledged) { if(childLife.ElapsedMilliseconds>35000) return 4; continue; }
                         // At most 8 new requests are handled before the worker gives up.
-                        if(++falseAcknowledgements>8 || childLife.ElapsedMilliseconds>35000) return 4;
+                        if(++requests>8 || childLife.ElapsedMilliseconds>35000) return 4;
                         int[] ids=StrategyCatalog.Decode(value-(run?1000:0)); if(ids==null) return 2;
                         // A helper is restarted only when its strategy changed or it has died.
-                        for(int i=0;i<3;i++) if(current[i]!=ids[i] || workers[i]==null || workers[i].HasExited) {
+                        for(int i=0;i<ProfilePorts.Profiles;i++) if(current[i]!=ids[i] || workers[i]==null || workers[i].HasExited) {
                             if(workers[i]!=null){ if(!workers[i].HasExited){workers[i].Kill();if(!workers[i].WaitForExit(650))return 4;} workers[i].Dispose(); }
-                            workers[i]=StartWorker(exe,i,ids[i],job,catalog); current[i]=ids[i];
+                            workers[i]=StartWorker(dir,i,ids[i],job,catalog); current[i]=ids[i];
                         }
                         // Gives the helpers time to start or fail before the alive mask is
                         // sampled; a stop during this wait ends cleanly.
                         if(stop.WaitOne(run?600:350) || p.HasExited) return 0;
                         int mask=0;
-                        for(int i=0;i<3;i++) if(!workers[i].HasExited) mask|=(1<<i);
+                        for(int i=0;i<ProfilePorts.Profiles;i++) if(!workers[i].HasExited) mask|=(1<<i);
                         // The mask is written before the acknowledgement, so a reader that sees
                         // its code echoed at offset 4 also sees the matching mask.
                         v.Write(8,mask); v.Write(4, value); acknowledged=value;

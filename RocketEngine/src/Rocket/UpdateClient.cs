@@ -29,7 +29,7 @@ namespace Rocket {
    // The installed version is cut to three parts so its revision number never makes an equal
    // release look older.
    var installed=new Version(current.Major,current.Minor,current.Build);
-   return candidate>installed ? release : (UpdateRelease)null;
+   return candidate>installed ? release : null;
   }
   internal static byte[] VerifyPayload(byte[] envelope,byte[] key){
    var serializer=new JavaScriptSerializer {MaxJsonLength=32768,RecursionLimit=8};
