@@ -32,7 +32,7 @@ internal static class Setup
     private const string Driver = "WinDivert64.sys";
     private const string SetupName = "Setup.exe";
     private const string Product = "YouTube Rocket Desktop";
-    private const string Reg = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\YouTubeRocketDesktop";
+    private const string UninstallKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\YouTubeRocketDesktop";
 
     [DllImport("kernel32", CharSet = CharSet.Unicode)]
     private static extern bool MoveFileEx(string from, string to, int flags);
@@ -215,7 +215,7 @@ internal static class Setup
 
     private static void RegisterInstallation()
     {
-        using (RegistryKey key = Registry.LocalMachine.CreateSubKey(Reg))
+        using (RegistryKey key = Registry.LocalMachine.CreateSubKey(UninstallKey))
         {
             key.SetValue("DisplayName", Product);
             key.SetValue("Publisher", "YouTube Rocket");
@@ -303,7 +303,7 @@ internal static class Setup
                 CheckFile(shortcut);
                 File.Delete(shortcut);
             }
-            Registry.LocalMachine.DeleteSubKeyTree(Reg, false);
+            Registry.LocalMachine.DeleteSubKeyTree(UninstallKey, false);
             using (RegistryKey run = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run", true)) if (run != null) run.DeleteValue(Product, false);
         }
         return driverBusy;
@@ -311,7 +311,7 @@ internal static class Setup
 
     private static string InstalledVersion()
     {
-        using (RegistryKey key = Registry.LocalMachine.OpenSubKey(Reg)) return key == null ? null : key.GetValue("DisplayVersion") as string;
+        using (RegistryKey key = Registry.LocalMachine.OpenSubKey(UninstallKey)) return key == null ? null : key.GetValue("DisplayVersion") as string;
     }
 
     private static DialogResult Menu()
@@ -487,11 +487,11 @@ internal static class Setup
     {
         // /verify reads every payload entry without touching the system. Errors only set exit code
         // 1, with no message box.
-        bool offline = args.Length == 1 && args[0] == "/verify";
+        bool verify = args.Length == 1 && args[0] == "/verify";
         try
         {
             if (!Environment.Is64BitOperatingSystem) throw new IOException("Нужна 64-разрядная Windows.");
-            if (offline)
+            if (verify)
             {
                 using (ZipArchive archive = Payload()) foreach (ZipArchiveEntry entry in archive.Entries)
                 {
@@ -513,34 +513,34 @@ internal static class Setup
             // The /approved arguments are honoured only when already elevated. Otherwise the menu
             // and confirmation are shown first.
             bool elevatedRequest = alreadyAdmin && args.Length == 2 && args[1] == "/approved" && (args[0] == "/install" || args[0] == "/remove");
-            bool removeFromArgumentContract = args.Length > 0 && args[0] == "/remove";
+            bool remove = args.Length > 0 && args[0] == "/remove";
             if (!elevatedRequest)
             {
-                if (!removeFromArgumentContract)
+                if (!remove)
                 {
                     DialogResult result = Menu();
                     if (result != DialogResult.Yes && result != DialogResult.No) return 0;
-                    removeFromArgumentContract = result == DialogResult.No;
+                    remove = result == DialogResult.No;
                 }
-                if (removeFromArgumentContract && MessageBox.Show("Удалить YouTube Rocket Desktop?", Product, MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return 0;
+                if (remove && MessageBox.Show("Удалить YouTube Rocket Desktop?", Product, MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return 0;
             }
             if (!alreadyAdmin)
             {
-                ProcessStartInfo elevated = new ProcessStartInfo(Application.ExecutablePath, removeFromArgumentContract ? "/remove /approved" : "/install /approved") { UseShellExecute = true, Verb = "runas" };
+                ProcessStartInfo elevated = new ProcessStartInfo(Application.ExecutablePath, remove ? "/remove /approved" : "/install /approved") { UseShellExecute = true, Verb = "runas" };
                 // The elevated child's exit code becomes this process's exit code.
                 using (Process child = Process.Start(elevated)) { child.WaitForExit(); return child.ExitCode; }
             }
             if (string.Equals(Application.ExecutablePath, InstalledSetup, StringComparison.OrdinalIgnoreCase))
-                return RunStandaloneCopy(removeFromArgumentContract);
+                return RunStandaloneCopy(remove);
 
-            return RunOperation(removeFromArgumentContract);
+            return RunOperation(remove);
         }
         catch (Exception e)
         {
             // Native error 1223 is raised when the user declines the elevation prompt. It is
             // treated as a quiet cancel.
             if (e is Win32Exception && ((Win32Exception)e).NativeErrorCode == 1223) return 0;
-            if (!offline) MessageBox.Show(e.Message, Product, MessageBoxButtons.OK, MessageBoxIcon.Error);
+            if (!verify) MessageBox.Show(e.Message, Product, MessageBoxButtons.OK, MessageBoxIcon.Error);
             return 1;
         }
     }
