@@ -14,15 +14,15 @@ namespace Rocket
     internal static class BrowserSettings
     {
         [DllImport("wininet.dll", EntryPoint = "InternetQueryOptionW", SetLastError = true, CharSet = CharSet.Unicode)]
-        static extern bool InternetQueryOptionW(IntPtr h, int key, ref List data, ref int size);
+        static extern bool InternetQueryOptionW(IntPtr h, int key, ref OptionList data, ref int size);
         [DllImport("wininet.dll", EntryPoint = "InternetSetOptionW", SetLastError = true, CharSet = CharSet.Unicode)]
-        static extern bool InternetSetOptionW(IntPtr h, int key, ref List data, int size);
+        static extern bool InternetSetOptionW(IntPtr h, int key, ref OptionList data, int size);
         [DllImport("wininet.dll", EntryPoint = "InternetSetOptionW")]
         static extern bool Notify(IntPtr h, int key, IntPtr data, int size);
         [DllImport("kernel32", EntryPoint = "GlobalFree")] static extern IntPtr GlobalFree(IntPtr ptr);
 
         [StructLayout(LayoutKind.Sequential)]
-        struct List
+        struct OptionList
         {
             public int size;
             public IntPtr connection;
@@ -60,10 +60,10 @@ namespace Rocket
                 if(write&&state.previous!=null) prior=Marshal.StringToHGlobalUni(state.previous);
                 Marshal.StructureToPtr(new Option{key=write?1:flagsOption,value=write?new IntPtr(state.flags):IntPtr.Zero},data,false);
                 Marshal.StructureToPtr(new Option{key=4,value=prior},IntPtr.Add(data,size),false);
-                var l=new List{size=Marshal.SizeOf(typeof(List)),count=2,options=data}; var n=l.size;
+                var l=new OptionList{size=Marshal.SizeOf(typeof(OptionList)),count=2,options=data}; var n=l.size;
                 // If the query with option 10 fails with error 87 or 120, it is retried once with
                 // option 1; only that first attempt may fall back, so it cannot recurse again.
-                if(!(write?InternetSetOptionW(IntPtr.Zero,75,ref l,n):InternetQueryOptionW(IntPtr.Zero,75,ref l,ref n))){var winE=Marshal.GetLastWin32Error();if(!write&&flagsOption==10&&(winE==87||winE==120)){Transfer(false,state,1);return;}throw new System.ComponentModel.Win32Exception(winE);}
+                if(!(write?InternetSetOptionW(IntPtr.Zero,75,ref l,n):InternetQueryOptionW(IntPtr.Zero,75,ref l,ref n))){var error=Marshal.GetLastWin32Error();if(!write&&flagsOption==10&&(error==87||error==120)){Transfer(false,state,1);return;}throw new System.ComponentModel.Win32Exception(error);}
                 // The string returned by a query is allocated by Windows and has to be freed with
                 // GlobalFree, not with the marshaller.
                 if(!write){state.flags=((Option)Marshal.PtrToStructure(data,typeof(Option))).value.ToInt32();var p=((Option)Marshal.PtrToStructure(IntPtr.Add(data,size),typeof(Option))).value;if(p!=IntPtr.Zero)try{state.previous=Marshal.PtrToStringUni(p);}finally{GlobalFree(p);}}

@@ -10,11 +10,10 @@ using System.Security.Authentication;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Collections.Concurrent;
 using System.ComponentModel;
 
 namespace Rocket {
-    // NetworkCalibrator — one claimed wave at a time.
+    // NetworkCalibrator — one wave at a time.
     internal sealed class NetworkCalibrator {
         private const string Host = "i.ytimg.com";
         private readonly MemoryMappedViewAccessor view;
@@ -38,12 +37,12 @@ namespace Rocket {
             CheckActive();
             // Adding 1000 for the final run makes the acknowledgement differ from a screening
             // request for the same ids, so an earlier echo cannot pass for this one.
-            int mask = StrategyCatalog.Pack(ids), gen = mask + (final ? 1000 : 0);
-            view.Write(0, gen);
+            int code = StrategyCatalog.Pack(ids), request = code + (final ? 1000 : 0);
+            view.Write(0, request);
             var timeout = Stopwatch.StartNew();
             // Offset 0 holds the request, offset 4 the helper's echo of it, and offset 8 the mask
             // of lanes that actually started.
-            while(view.ReadInt32(4) != gen) {
+            while(view.ReadInt32(4) != request) {
                 CheckActive();
                 // A screening run gives up after 15 s on the shared clock and returns mask 0. No
                 // lane bit is then set, so Wave probes nothing and every result reads 0.
@@ -120,12 +119,11 @@ namespace Rocket {
         private static async Task<int> Probe(IPAddress[] addresses, int lane,
                                         int timeout, bool repeat) {
             var clock = Stopwatch.StartNew();
-            Func<IPAddress, CancellationToken, Task<TcpClient>> race = null;
             using(var cancel = new CancellationTokenSource(timeout)) {
                 try {
-                    race = async (address, other) => {
+                    Func<IPAddress, CancellationToken, Task<TcpClient>> race = async (address, token) => {
                         using(var linked = CancellationTokenSource.CreateLinkedTokenSource(
-                            other, cancel.Token))
+                            token, cancel.Token))
                             return await Direct.Dial(address, linked.Token, lane)
                                 .ConfigureAwait(false);
                     };
@@ -157,7 +155,7 @@ namespace Rocket {
             }
         }
 
-        // One claimed wave of `count` profiles, bounded by the remaining
+        // One wave of `count` profiles, bounded by the remaining
         // screen budget; timed-out profiles read 0.
         private async Task<int[]> Wave(int[] ids, IPAddress[] addresses,
                                        bool repeat, int count) {

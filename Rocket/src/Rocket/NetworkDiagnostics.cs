@@ -19,16 +19,16 @@ namespace Rocket
         /// </summary>
         [DllImport("iphlpapi.dll", ExactSpelling = true)] static extern uint GetBestInterfaceEx([In] byte[] destination, out uint index);
         internal static async Task<string> FindVpnConflict() {
-            Dictionary<uint, string> vpnByIndex = new Dictionary<uint, string>(), vpnByIpv6Index = new Dictionary<uint, string>();
-            try { foreach (var a in NetworkInterface.GetAllNetworkInterfaces().Where(i => i.OperationalStatus == OperationalStatus.Up)) { var n = VpnName(a.Name + " " + a.Description, a.NetworkInterfaceType); if (n == null) continue; var p = a.GetIPProperties(); var v4 = a.Supports(NetworkInterfaceComponent.IPv4) ? p.GetIPv4Properties() : null; var v6 = a.Supports(NetworkInterfaceComponent.IPv6) ? p.GetIPv6Properties() : null; if (v4 != null) vpnByIndex[(uint)v4.Index] = n; if (v6 != null) vpnByIpv6Index[(uint)v6.Index] = n; } }
+            Dictionary<uint, string> vpnByIpv4Index = new Dictionary<uint, string>(), vpnByIpv6Index = new Dictionary<uint, string>();
+            try { foreach (var a in NetworkInterface.GetAllNetworkInterfaces().Where(i => i.OperationalStatus == OperationalStatus.Up)) { var n = VpnName(a.Name + " " + a.Description, a.NetworkInterfaceType); if (n == null) continue; var p = a.GetIPProperties(); var v4 = a.Supports(NetworkInterfaceComponent.IPv4) ? p.GetIPv4Properties() : null; var v6 = a.Supports(NetworkInterfaceComponent.IPv6) ? p.GetIPv6Properties() : null; if (v4 != null) vpnByIpv4Index[(uint)v4.Index] = n; if (v6 != null) vpnByIpv6Index[(uint)v6.Index] = n; } }
             catch (NetworkInformationException) { return null; }
             // With no VPN-like adapter up, no DNS lookup is done.
-            if (vpnByIndex.Count == 0 && vpnByIpv6Index.Count == 0) return null;
+            if (vpnByIpv4Index.Count == 0 && vpnByIpv6Index.Count == 0) return null;
             // A lookup slower than 2.5 seconds counts as no conflict and is not awaited.
             var lookup = ResolveYouTube(); if (await Task.WhenAny(lookup, Task.Delay(2500)) != lookup) return null;
             // Adds null for routes that avoid any VPN; an address whose route lookup fails adds
             // nothing.
-            var routes = new List<string>(); foreach (var address in await lookup) { var raw = SerializeAddress(address); uint i; string n; if (raw != null && GetBestInterfaceEx(raw, out i) == 0) routes.Add((address.AddressFamily == AddressFamily.InterNetwork ? vpnByIndex : vpnByIpv6Index).TryGetValue(i, out n) ? n : null); }
+            var routes = new List<string>(); foreach (var address in await lookup) { var raw = SerializeAddress(address); uint i; string n; if (raw != null && GetBestInterfaceEx(raw, out i) == 0) routes.Add((address.AddressFamily == AddressFamily.InterNetwork ? vpnByIpv4Index : vpnByIpv6Index).TryGetValue(i, out n) ? n : null); }
             return DescribeRoutes(routes);
         }
         static async Task<IPAddress[]> ResolveYouTube() { try { return await Dns.GetHostAddressesAsync("www.youtube.com"); } catch (SocketException) { return new IPAddress[0]; } }

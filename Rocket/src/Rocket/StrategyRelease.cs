@@ -1,4 +1,4 @@
-using System.IO; using System.Linq; using System.Net; using System.Net.Sockets; using System.Runtime.CompilerServices; using System.Text; using System.Text.RegularExpressions; using System.Threading.Tasks; using System.Web.Script.Serialization;
+using System.IO; using System.Linq; using System.Net.Sockets; using System.Text; using System.Text.RegularExpressions; using System.Threading.Tasks; using System.Web.Script.Serialization;
 namespace Rocket {
 internal sealed class StrategyRelease { internal const int Limit=8192; public string product { get; set; } public int revision { get; set; } public int[] repeats { get; set; } public int[] split { get; set; } internal byte[] Envelope;
 /// <summary>
@@ -27,17 +27,17 @@ internal static bool SingleHello(byte[] record){if(record.Length<9||record[0]!=2
 internal static async Task<TcpClient> Start(Stream browser,TcpClient primary,System.Func<Task<TcpClient>> reserve,System.Func<bool> enabled,System.Func<byte,Task> deliver,int grace){
 // Only a record that looks like a handshake with a size of at most 16384 is read past its 5-byte
 // header.
-var hello=new byte[5];var first=await Fill(browser,hello,0,5).ConfigureAwait(false);var upstream=primary.GetStream();if(first==5&&hello[0]==22&&hello[1]==3){var size=(hello[3]<<8)+hello[4];if(size>0&&size<=16384){System.Array.Resize(ref hello,5+size);first=await Fill(browser,hello,5,hello.Length).ConfigureAwait(false);}}
+var hello=new byte[5];var buffered=await Fill(browser,hello,0,5).ConfigureAwait(false);var upstream=primary.GetStream();if(buffered==5&&hello[0]==22&&hello[1]==3){var size=(hello[3]<<8)+hello[4];if(size>0&&size<=16384){System.Array.Resize(ref hello,5+size);buffered=await Fill(browser,hello,5,hello.Length).ConfigureAwait(false);}}
 // Anything that is not a single whole hello is passed through unchanged, and the primary
 // connection is kept.
-if(first!=hello.Length||!SingleHello(hello)){if(first>0)await upstream.WriteAsync(hello,0,first).ConfigureAwait(false);return primary;}
-var first2=new byte[1];bool finished=false;
+if(buffered!=hello.Length||!SingleHello(hello)){if(buffered>0)await upstream.WriteAsync(hello,0,buffered).ConfigureAwait(false);return primary;}
+var reply=new byte[1];bool finished=false;
 // If no reply byte arrives within the grace period and recovery is enabled, closing the primary
 // makes the pending read fail, so finished stays false.
-try{await upstream.WriteAsync(hello,0,first).ConfigureAwait(false);var pending=upstream.ReadAsync(first2,0,1);using(var cancel=new System.Threading.CancellationTokenSource()){var done=await Task.WhenAny(pending,Task.Delay(grace,cancel.Token)).ConfigureAwait(false);if(!ReferenceEquals(done,pending)&&enabled())primary.Close();cancel.Cancel();finished=await pending.ConfigureAwait(false)==1;}}catch(IOException){}catch(System.ObjectDisposedException){}catch(SocketException){}
+try{await upstream.WriteAsync(hello,0,buffered).ConfigureAwait(false);var pending=upstream.ReadAsync(reply,0,1);using(var cancel=new System.Threading.CancellationTokenSource()){var done=await Task.WhenAny(pending,Task.Delay(grace,cancel.Token)).ConfigureAwait(false);if(!ReferenceEquals(done,pending)&&enabled())primary.Close();cancel.Cancel();finished=await pending.ConfigureAwait(false)==1;}}catch(IOException){}catch(System.ObjectDisposedException){}catch(SocketException){}
 // The reserve connection gets the whole buffered hello replayed. If the write fails or the tunnel
 // has stopped, the reserve is closed.
-if(finished)await deliver(first2[0]).ConfigureAwait(false);else{if(!enabled())throw new IOException("TLS handshake interrupted");primary.Close();var reserved=await reserve().ConfigureAwait(false);try{if(!enabled())throw new IOException("Tunnel stopped");await reserved.GetStream().WriteAsync(hello,0,first).ConfigureAwait(false);}catch{reserved.Close();throw;}return reserved;}return primary;}}
+if(finished)await deliver(reply[0]).ConfigureAwait(false);else{if(!enabled())throw new IOException("TLS handshake interrupted");primary.Close();var reserved=await reserve().ConfigureAwait(false);try{if(!enabled())throw new IOException("Tunnel stopped");await reserved.GetStream().WriteAsync(hello,0,buffered).ConfigureAwait(false);}catch{reserved.Close();throw;}return reserved;}return primary;}}
 internal static class StrategyCatalog {
 /// <summary>
 /// Each id becomes one digit from 1 to 8, so {0,3,7} packs to 148. A return of 0 marks invalid
