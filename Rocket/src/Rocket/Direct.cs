@@ -201,17 +201,14 @@ namespace Rocket {
                         long last = -1;
                         long mark = 0;
                         long dns = -1, tcp = -1;
-                        MediaHealth health = null;
+                        var health = Health;
                         int profile;
                         int generation;
-                        bool healthLocked = false;
-                        try
+                        lock (health)
                         {
-                            Monitor.Enter(health = Health, ref healthLocked);
                             profile = Profile;
                             generation = health.Generation;
                         }
-                        finally { if (healthLocked) Monitor.Exit(health); }
                         var wait = media ? new MediaWait(generation) : null;
                         if (media) mediaWaits[client] = wait;
                         Action<int> received = delivered =>
@@ -311,15 +308,11 @@ namespace Rocket {
         internal void SelectProfile(int profile, bool retryWaiting = false)
         {
             var old = Health.Generation;
-            bool healthLocked = false;
-            MediaHealth health = null;
-            try
+            lock (Health)
             {
-                Monitor.Enter(health = Health, ref healthLocked);
                 Health.Reset();
                 Profile = profile;
             }
-            finally { if (healthLocked) Monitor.Exit(health); }
             if (!retryWaiting) return;
             var now = MediaHealth.Now;
             // Close only timed-out old downloads; a newly selected download starts with a clean timeout window.
