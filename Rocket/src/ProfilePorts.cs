@@ -24,6 +24,6 @@ internal static class ProfilePorts
     internal static int Port(int profile, int sequence) {
         // The unsigned cast maps negative sequences into range; -1 becomes 4294967295, giving
         // offset 7295.
-        return Start(profile) + (int)((uint)sequence % (uint)Count);
+        return Start(profile) + (int)((uint)sequence % Count);
     }
 }

@@ -1,5 +1,3 @@
-using System.Security.Cryptography;
-
 internal static class StartupOption
 {
     internal const string RunKey = @"Software\Microsoft\Windows\CurrentVersion\Run";

@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
-using System.Linq;
 using System.Net;
 using System.Security.Cryptography;
 using System.Text;
@@ -24,7 +23,7 @@ namespace Rocket
         private readonly Func<byte[], byte[]> protect;
         private readonly JavaScriptSerializer json = new JavaScriptSerializer();
         private readonly string sampleRun = Guid.NewGuid().ToString("N");
-        private readonly long[,] samples = new long[3, 3];
+        private readonly long[,] samples = new long[ProfilePorts.Profiles, 3];
         internal volatile bool AskForCohort;
         internal volatile int CatalogVersion = 1;
         internal int CohortHint;

@@ -1,21 +1,10 @@
 using System;
 using System.Collections.Generic;
-using System.Drawing.Drawing2D;
-using System.Drawing.Imaging;
 using System.Diagnostics;
 using System.IO;
-using System.IO.Compression;
-using System.Net.Security;
-using System.Net.NetworkInformation;
-using System.Net.WebSockets;
 using System.Runtime.InteropServices;
-using System.Security.Cryptography.X509Certificates;
 using System.Security.Cryptography;
-using System.Security.Principal;
 using System.Text;
-using System.Windows.Forms;
-using Microsoft.Win32;
-using System.Web.Script.Serialization;
 
  namespace Rocket {
 
@@ -29,8 +18,8 @@ sealed class MediaHealth {
     long lastProgress=-60000;
     int failures, generation;
     bool healthy;
-    readonly int[] deliveryMs=new int[3];
-    readonly long[] failedUntil=new long[3];
+    readonly int[] deliveryMs=new int[ProfilePorts.Profiles];
+    readonly long[] failedUntil=new long[ProfilePorts.Profiles];
 
     internal void SampleDelivery(int profile, long ms){
         // The first sample is taken as is, later ones weigh 3:1 toward history, each clamped to
@@ -43,8 +32,8 @@ sealed class MediaHealth {
             // The route being left is penalised for 60 s so it ranks behind the others.
             failedUntil[current]=now+60000;
             int best=-1,score=int.MaxValue;
-            for(int i=1;i<3;i++){
-                int p=(current+i)%3;
+            for(int i=1;i<ProfilePorts.Profiles;i++){
+                int p=(current+i)%ProfilePorts.Profiles;
                 if((tried&(1<<p))!=0) continue;
                 // An unmeasured route scores just above the slowest measurable one, and a
                 // penalised route adds 100000, so any unpenalised route wins.
