@@ -41,7 +41,7 @@ namespace Rocket
             [FieldOffset(8)] public IntPtr value;
         }
 
-        static readonly string Folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "YouTubeRocketDesktop");
+        internal static readonly string Folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "YouTubeRocketDesktop");
         static readonly string FileName = Path.Combine(Folder, "system-proxy.json");
         internal sealed class Saved
         {

@@ -49,7 +49,7 @@ namespace Rocket
             if (args.Length > 0 && args[0] == "/watch") { BrowserSettings.Watch(args); return; }
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
-            string home = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "YouTubeRocketDesktop");
+            string home = BrowserSettings.Folder;
             Meter meter;
             try { meter = new Meter(home); }
             catch (InvalidDataException e) { MessageBox.Show(e.Message, Product, MessageBoxButtons.OK, MessageBoxIcon.Error); return; }
